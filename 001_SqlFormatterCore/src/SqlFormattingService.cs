@@ -68,7 +68,7 @@ namespace SqlFormatter.Core
                     writer.Write(token.Text, subjectIndent, true);
                     if (i + 1 < tokens.Count && tokens[i + 1].Line > EndLine(token)) writer.NewLine();
                 }
-                else if (token.TokenType == TSqlTokenType.GO) {
+                else if (token.TokenType == TSqlTokenType.Go) {
                     // GO ends a batch, so all nesting state resets and GO is written at column
                     // zero.
                     clauseIndents.Clear(); conditionIndents.Clear(); caseConditionIndents.Clear(); baseIndent = 0;

@@ -102,7 +102,7 @@ public sealed class FormatterPackage : AsyncPackage
             SettingsWindow window = new(options, store);
             // Owning the dialog by the main window keeps it above the editor and lets CenterOwner
             // place it.
-            if (dte is not null) new System.Windows.Interop.WindowInteropHelper(window).Owner = new(dte.MainWindow.HWnd);
+            if (dte is not null) new System.Windows.Interop.WindowInteropHelper(window).Owner = dte.MainWindow.HWnd;
             window.ShowDialog();
         }
         catch (Exception ex) { ShowError(ex); }
