@@ -79,7 +79,9 @@ namespace SqlFormatter.Core.Tests
         public void RefusesWhatItCannotFormat()
         {
             var options = new FormattingOptions();
-            Assert.Throws<InvalidOperationException>(() => formatter.Format("select 1\n:r other.sql", options));
+            Assert.StartsWith("SQLCMD", Assert.Throws<InvalidOperationException>(() => formatter.Format("select 1\n:r other.sql", options)).Message);
+            // Written without spaces around the dot, "1 . 5" would become the one token 1.5.
+            Assert.StartsWith("Форматирование отменено", Assert.Throws<InvalidOperationException>(() => formatter.Format("select 1 . 5", options)).Message);
             var lexical = Assert.Throws<InvalidOperationException>(() => formatter.Format("select 'abc", options));
             Assert.StartsWith("Ошибка SQL в строке 1", lexical.Message);
             Assert.Throws<ArgumentException>(() => formatter.Format("select 1", new FormattingOptions { IndentSize = 0 }));
