@@ -77,14 +77,16 @@ namespace SqlFormatter.Core
                     batchLine = token.Line;
                 }
                 else if (text == "(") {
-                    // Decides whether a space precedes the parenthesis: after these keywords and
-                    // operators it does, while after a name such as a function it attaches
-                    // directly.
+                    // Decides whether a space precedes the parenthesis: after these keywords, a
+                    // comma and operators it does, while after a name such as a function it
+                    // attaches directly.
                     var unary = previousText == "IN" || previousText == "EXISTS" || previousText == "VALUES" ||
                         previousText == "AS" || previousText == "FROM" || previousText == "JOIN" ||
                         previousText == "APPLY" || previousText == "OVER" || previousText == "WITH" ||
                         previousText == "AND" || previousText == "OR" || previousText == "ON" || previousText == "WHERE" ||
-                        previousText == "NOT" || (previous != null && IsOperator(previous.Text));
+                        previousText == "NOT" || previousText == "IF" || previousText == "WHILE" || previousText == "SELECT" ||
+                        previousText == "WHEN" || previousText == "THEN" || previousText == "ELSE" || previousText == "RETURN" ||
+                        previousText == "," || (previous != null && IsOperator(previous.Text));
                     writer.Write("(", subjectIndent, unary);
                     baseIndent++;
                     if (nextText == "SELECT" || nextText == "WITH") writer.NewLine();

@@ -34,6 +34,8 @@ namespace SqlFormatter.Core.Tests
                 "",
                 "SELECT 1");
             Assert.Equal(expected, formatter.Format(sql, new FormattingOptions()));
+            // A parenthesis after a keyword or a comma is spaced; only a function name takes it directly.
+            Assert.Equal("IF (1 = 1)\n    SELECT (1), (2), count(*)", formatter.Format("if(1=1) select(1),(2),count(*)", new FormattingOptions { OneColumnPerLine = false }));
         }
 
         [Theory]
