@@ -32,10 +32,10 @@ namespace SqlFormatter.Core
             var baseIndent = 0;
             // Each set holds paren depths (baseIndent values): clauseIndents marks a
             // comma-separated list open at that depth, conditionIndents a WHERE/HAVING/ON
-            // condition, caseConditionIndents a pending BETWEEN whose AND must stay on the line.
+            // condition, betweenIndents a pending BETWEEN whose AND must stay on the line.
             var clauseIndents = new HashSet<int>();
             var conditionIndents = new HashSet<int>();
-            var caseConditionIndents = new HashSet<int>();
+            var betweenIndents = new HashSet<int>();
             int? batchLine = null;
             TSqlParserToken previous = null;
             for (var i = 0; i < tokens.Count; i++) {
@@ -45,7 +45,7 @@ namespace SqlFormatter.Core
                 var nextText = i + 1 < tokens.Count ? tokens[i + 1].Text.ToUpperInvariant() : "";
                 // A new statement at this depth closes any list or condition left open by the
                 // previous one.
-                if (layout.StatementBefore(token.Offset)) { clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); caseConditionIndents.Remove(baseIndent); }
+                if (layout.StatementBefore(token.Offset)) { clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); betweenIndents.Remove(baseIndent); }
                 if (layout.NewLineBefore(token.Offset)) writer.NewLine();
                 var blockIndent = baseIndent + layout.Indents[i];
                 // Items inside an open list or condition sit one level deeper than their clause
@@ -71,7 +71,7 @@ namespace SqlFormatter.Core
                 else if (token.TokenType == TSqlTokenType.Go) {
                     // GO ends a batch, so all nesting state resets and GO is written at column
                     // zero.
-                    clauseIndents.Clear(); conditionIndents.Clear(); caseConditionIndents.Clear(); baseIndent = 0;
+                    clauseIndents.Clear(); conditionIndents.Clear(); betweenIndents.Clear(); baseIndent = 0;
                     writer.NewLine(options.BlankLineBetweenBatches);
                     writer.Write(Case(token, options), 0, false);
                     batchLine = token.Line;
@@ -96,7 +96,7 @@ namespace SqlFormatter.Core
                     var multiline = clauseIndents.Contains(baseIndent) || conditionIndents.Contains(baseIndent);
                     clauseIndents.Remove(baseIndent);
                     conditionIndents.Remove(baseIndent);
-                    caseConditionIndents.Remove(baseIndent);
+                    betweenIndents.Remove(baseIndent);
                     // Clamped at zero so an unmatched ")" cannot drive the depth negative.
                     baseIndent = Math.Max(0, baseIndent - 1);
                     if (multiline && options.NewLineBeforeClauses) writer.NewLine();
@@ -110,7 +110,7 @@ namespace SqlFormatter.Core
                 }
                 else if (text == ";") {
                     writer.Write(";", blockIndent, false);
-                    clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); caseConditionIndents.Remove(baseIndent);
+                    clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); betweenIndents.Remove(baseIndent);
                     // A comment on the same line after ";" stays there; otherwise the statement
                     // ends the line.
                     if (i + 1 >= tokens.Count || !IsComment(tokens[i + 1]) || tokens[i + 1].Line != token.Line) writer.NewLine();
@@ -125,16 +125,16 @@ namespace SqlFormatter.Core
                         (typedJoin && (nextText == "JOIN" || nextText == "OUTER" || nextText == "APPLY")) ||
                         (text == "JOIN" && previousText != "LEFT" && previousText != "RIGHT" && previousText != "INNER" && previousText != "FULL" && previousText != "OUTER" && previousText != "CROSS"));
                     if (newClause) {
-                        clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); caseConditionIndents.Remove(baseIndent);
+                        clauseIndents.Remove(baseIndent); conditionIndents.Remove(baseIndent); betweenIndents.Remove(baseIndent);
                         subjectIndent = blockIndent;
                         if (options.NewLineBeforeClauses) writer.NewLine();
                     }
                     if (keyword && (text == "WHERE" || text == "HAVING" || text == "ON")) conditionIndents.Add(baseIndent);
-                    if (keyword && text == "BETWEEN") caseConditionIndents.Add(baseIndent);
+                    if (keyword && text == "BETWEEN") betweenIndents.Add(baseIndent);
                     if (keyword && (text == "AND" || text == "OR") && conditionIndents.Contains(baseIndent)) {
                         // The AND of BETWEEN x AND y consumes the BETWEEN marker and stays on the
                         // line instead of breaking like a logical AND.
-                        if (text == "AND" && caseConditionIndents.Contains(baseIndent)) caseConditionIndents.Remove(baseIndent);
+                        if (text == "AND" && betweenIndents.Contains(baseIndent)) betweenIndents.Remove(baseIndent);
                         else if (options.NewLineBeforeLogicalOperators) writer.NewLine();
                     }
                     // No space around "." or after "(", so a.b and f(x) stay together.
