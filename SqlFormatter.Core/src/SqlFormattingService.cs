@@ -80,14 +80,14 @@ namespace SqlFormatter.Core
                     // Decides whether a space precedes the parenthesis: after these keywords, a
                     // comma and operators it does, while after a name such as a function it
                     // attaches directly.
-                    var unary = previousText == "IN" || previousText == "EXISTS" || previousText == "VALUES" ||
+                    var spaced = previousText == "IN" || previousText == "EXISTS" || previousText == "VALUES" ||
                         previousText == "AS" || previousText == "FROM" || previousText == "JOIN" ||
                         previousText == "APPLY" || previousText == "OVER" || previousText == "WITH" ||
                         previousText == "AND" || previousText == "OR" || previousText == "ON" || previousText == "WHERE" ||
                         previousText == "NOT" || previousText == "IF" || previousText == "WHILE" || previousText == "SELECT" ||
                         previousText == "WHEN" || previousText == "THEN" || previousText == "ELSE" || previousText == "RETURN" ||
                         previousText == "," || (previous != null && IsOperator(previous.Text));
-                    writer.Write("(", subjectIndent, unary);
+                    writer.Write("(", subjectIndent, spaced);
                     baseIndent++;
                     if (nextText == "SELECT" || nextText == "WITH") writer.NewLine();
                 }
@@ -138,8 +138,8 @@ namespace SqlFormatter.Core
                         else if (options.NewLineBeforeLogicalOperators) writer.NewLine();
                     }
                     // No space around "." or after "(", so a.b and f(x) stay together.
-                    var spacedMemberAccess = text != "." && previousText != "." && previousText != "(";
-                    writer.Write(Case(token, options), subjectIndent, spacedMemberAccess);
+                    var spaced = text != "." && previousText != "." && previousText != "(";
+                    writer.Write(Case(token, options), subjectIndent, spaced);
                     if (keyword && (text == "SELECT" || (text == "BY" && (previousText == "ORDER" || previousText == "GROUP")))) clauseIndents.Add(baseIndent);
                 }
                 previous = token;
