@@ -37,8 +37,8 @@ namespace SqlFormatter.Ssms
             ready = false;
             CaseBox.SelectedIndex = (int)options.KeywordCase;
             IndentBox.SelectedItem = options.IndentSize;
-            // UseTabs is compared with true, so a null or false value selects spaces (index 0).
-            IndentTypeBox.SelectedIndex = options.UseTabs == true ? 1 : 0;
+            // Tabs are item 1 and spaces item 0 of the indent type box.
+            IndentTypeBox.SelectedIndex = options.UseTabs ? 1 : 0;
             UpdateIndentControls();
             ClausesBox.IsChecked = options.NewLineBeforeClauses;
             ColumnsBox.IsChecked = options.OneColumnPerLine;
