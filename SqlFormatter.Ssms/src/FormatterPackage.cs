@@ -24,12 +24,12 @@ public sealed class FormatterPackage : AsyncPackage
         dte = await GetServiceAsync(typeof(DTE)) as DTE ?? throw new InvalidOperationException("Редактор SSMS недоступен.");
         if (await GetServiceAsync(typeof(IMenuCommandService)) is not OleMenuCommandService commands)
         { throw new InvalidOperationException("Служба команд SSMS недоступна."); }
-        Guid group = new("ba6ceade-62a7-4896-9d7d-b327e4f332a4");
-        var format = new OleMenuCommand((_, _) => FormatSql(), new CommandID(group, 256));
+        Guid commandSet = new("ba6ceade-62a7-4896-9d7d-b327e4f332a4");
+        var format = new OleMenuCommand((_, _) => FormatSql(), new CommandID(commandSet, 256));
         // The command is enabled only while the active document is SQL.
         format.BeforeQueryStatus += (_, _) => { ThreadHelper.ThrowIfNotOnUIThread(); format.Enabled = IsSqlDocument(); };
         commands.AddCommand(format);
-        commands.AddCommand(new OleMenuCommand((_, _) => ShowSettings(), new CommandID(group, 257)));
+        commands.AddCommand(new OleMenuCommand((_, _) => ShowSettings(), new CommandID(commandSet, 257)));
     }
     private bool IsSqlDocument()
     {
